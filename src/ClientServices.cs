@@ -14,6 +14,7 @@ using System.Threading;
 using TeamRobot.Azure;
 using TeamRobot.Wow.Simulator.Data;
 using TeamRobot.Wow.Simulator.Services;
+using Wow = TeamRobot.Wow;
 
 namespace garmetra
 {
@@ -375,7 +376,7 @@ namespace garmetra
                         request = new ConnectRequest()
                         {
                             ClientId = UserOptions.ClientId,
-                            IsGlobalNetwork = UserOptions.GlobalNetworkRunMode != RunModes.Background,
+                            IsGlobalNetwork = UserOptions.GlobalNetworkRunMode != RunModes.None,
                             GlobalNetworkSec = _glonetSec,
                             GlobalNetworkIterations = _glonetIterations
                         };

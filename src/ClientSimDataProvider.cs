@@ -60,7 +60,7 @@ namespace garmetra
             requestBody.Mechanics = new Dictionary<string, MechanicsCollection>();
             foreach (var version in runSetup.Versions.Values)
             {
-                var cacheKey = $"{profile.SubSpec}_{version}";
+                var cacheKey = $"{profile.SubSpec}_{version.Id}";
                 var mech     = _mechanicsCache.Get(cacheKey);
                 // A cached entry is reused only when its timestamp equals the requested version's
                 // timestamp. An empty cache slot gives a null timestamp, so it also counts as a
@@ -166,7 +166,7 @@ namespace garmetra
                 foreach (var mechanicsKvp in requestBody.Mechanics.If().Where(x => x.Value != null))
                 {
                     ret.Mechanics[mechanicsKvp.Key] = mechanicsKvp.Value;
-                    _mechanicsCache.Add(mechanicsKvp.Key, mechanicsKvp.Value);
+                    _mechanicsCache.Add($"{profile.SubSpec}_{mechanicsKvp.Key}", mechanicsKvp.Value);
                 }
                 foreach (var itemKvp in requestBody.Items.If().Where(x => x.Value != null))
                 {

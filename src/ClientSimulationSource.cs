@@ -121,7 +121,7 @@ namespace garmetra
                                     bool doit;
                                     lock (_client.QueueLock) // Why is there no ReadLock-WriteLock solution already in .NET :(
                                     {
-                                        doit = _client.UserOptions.GlobalNetworkRunMode == RunModes.Active && IsInGloNetActiveHours(_client.UserOptions.GlobalNetworkSchedule);
+                                        doit = _client.UserOptions.GlobalNetworkRunMode != RunModes.None && IsInGloNetActiveHours(_client.UserOptions.GlobalNetworkSchedule);
                                     }
                                     if (doit)
                                     {
@@ -269,7 +269,7 @@ namespace garmetra
             {
                 try
                 {
-                    await _db.DeleteQueueMessageAsync(chunkQueueName, msg);
+                    await _chunkDb.DeleteQueueMessageAsync(chunkQueueName, msg);
                 }
                 catch { }
                 canceller.ThrowIfCancellationRequested();
@@ -327,7 +327,7 @@ namespace garmetra
                 bool dontstop;
                 lock (_client.QueueLock) // Why is there no ReadLock-WriteLock solution already in .NET :(
                 {
-                    dontstop = _client.UserOptions.GlobalNetworkRunMode == RunModes.Active && IsInGloNetActiveHours(_client.UserOptions.GlobalNetworkSchedule);
+                    dontstop = _client.UserOptions.GlobalNetworkRunMode != RunModes.None && IsInGloNetActiveHours(_client.UserOptions.GlobalNetworkSchedule);
                 }
                 if (!dontstop)
                 {

@@ -161,6 +161,8 @@ namespace garmetra
             {
                 var real = ex.GetFirstReal();
                 ExitCode = 3;
+                ExitError = real.Message;
+                ExitErrorIsChill = real is INonCriticalException;
                 // Non-critical exceptions still exit with code 3, but they are not logged.
                 if (!(real is INonCriticalException))
                 {
