@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using TeamRobot;
@@ -226,7 +227,8 @@ namespace garmetra
         private void CopySelfAsVersion(int ver)
         {
             var folder = VersionFolder(ver);
-            foreach (var f in Directory.GetFiles(_appPath))
+            // The lock file "zamr" is held open by this process, so it cannot be copied.
+            foreach (var f in Directory.GetFiles(_appPath).Where(x => Path.GetFileName(x) != "zamr"))
             {
                 File.Copy(f, Path.Combine(folder, Path.GetFileName(f)));
             }

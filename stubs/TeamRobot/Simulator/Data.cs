@@ -161,16 +161,57 @@ namespace TeamRobot.Wow.Simulator.Data
     /// </summary>
     public static class ServerSimDataProvider
     {
+        /// <summary>
+        /// Records a finished chunk as its row in the chunk table (partition: report id, row: chunk
+        /// number), where the website collects a batch's chunks. The queue is not needed here.
+        /// </summary>
         public static Task FinishChunkAsync(SimChunkResult result, string chunkQueueName, string chunkTableName,
             IWowSimChunkQueueDatabase chunkQueueDb, IWowSimChunkTableDatabase chunkTableDb)
         {
-            throw new NotImplementedException("Left for the engine stand-in.");
+            if (chunkTableDb == null || string.IsNullOrEmpty(chunkTableName))
+            {
+                throw new InvalidOperationException("There is no chunk table to record the chunk in.");
+            }
+            return chunkTableDb.InsertOrReplaceEntityAsync(chunkTableName, result.ReportId, ChunkRowKey(result.ChunkNumber), new Dictionary<string, string>
+            {
+                { "Status", "Done" },
+                { "Result", JsonUtility.SerializeObject(result) }
+            });
         }
 
-        public static Task ChunkErrorAsync(SimReport report, SimChunkResult result, string chunkTableName,
+        /// <summary>
+        /// A failed chunk fails its whole report: the report goes into its error state and the
+        /// chunk's row says why.
+        /// </summary>
+        public static async Task ChunkErrorAsync(SimReport report, SimChunkResult result, string chunkTableName,
             ISimDataProvider provider, IWowSimChunkTableDatabase chunkTableDb)
         {
-            throw new NotImplementedException("Left for the engine stand-in.");
+            var message = result.ErrorMessage ?? $"Chunk {result.ChunkNumber} failed.";
+            if (report != null)
+            {
+                report.SetErrorState(SimRunErrorTypes.ChunkFailed, provider?.LogException(new InvalidOperationException(message)) ?? TrUtil.NewGuid(), message);
+                if (provider != null)
+                {
+                    await provider.UpdateReportAsync(report);
+                }
+            }
+            if (chunkTableDb != null && !string.IsNullOrEmpty(chunkTableName))
+            {
+                await chunkTableDb.InsertOrReplaceEntityAsync(chunkTableName, result.ReportId, ChunkRowKey(result.ChunkNumber), new Dictionary<string, string>
+                {
+                    { "Status", "Error" },
+                    { "ErrorMessage", message },
+                    { "Result", JsonUtility.SerializeObject(result) }
+                });
+            }
+        }
+
+        /// <summary>
+        /// Zero-padded, so that the rows of a report sort by chunk number.
+        /// </summary>
+        private static string ChunkRowKey(int chunkNumber)
+        {
+            return chunkNumber.ToString("D6");
         }
     }
 }
