@@ -71,11 +71,11 @@ namespace GarmetraStandIn
 
         /// <summary>
         /// Answers only the keys asked for (those with a null value); keys the data does not know stay
-        /// null.
+        /// null. An item's azerite spells come with it, at its item level.
         /// </summary>
         public SimPayload Fill(SimPayload asked)
         {
-            return new SimPayload
+            var payload = new SimPayload
             {
                 SubSpec = asked.SubSpec,
                 PlayerLevel = asked.PlayerLevel,
@@ -87,6 +87,15 @@ namespace GarmetraStandIn
                 AzeriteSpells = Fill(asked.AzeriteSpells, SpellFor),
                 DataLookups = Fill(asked.DataLookups, x => _data.DataLookups.GetValueOrDefault(x))
             };
+            foreach (var item in payload.Items.If().Select(x => x.Value).Where(x => x?.Azerites != null))
+            {
+                foreach (var spellId in item.Azerites.Values.Where(x => x != null).SelectMany(x => x).Where(x => x != null).SelectMany(x => x))
+                {
+                    payload.AzeriteSpells ??= new Dictionary<string, Spell>();
+                    payload.AzeriteSpells[$"{spellId}_{item.ItemLevel}"] = SpellFor($"{spellId}_{item.ItemLevel}");
+                }
+            }
+            return payload;
         }
 
         private static Dictionary<TKey, TValue> Fill<TKey, TValue>(Dictionary<TKey, TValue> asked, Func<TKey, TValue> find)
