@@ -17,28 +17,6 @@ namespace garmetra.Tests
             return (JObject)JObject.Parse(t.SettingsJson)["ClientUserSettings"];
         }
 
-        /// <summary>
-        /// Signs in as username, keeps the Normal performance mode and waits until connected.
-        /// </summary>
-        private static Terminal ReadyWorker(string username)
-        {
-            var t = new Terminal();
-            try
-            {
-                t.Start("worker " + StandIn.AnnouncedVersion());
-                t.SignIn(username, username + "pass");
-                t.WaitFor("Choose the performance mode");
-                t.Keys("Enter");
-                t.WaitFor("Ready to simulate, go to https://www.simreports.example/wow/simulator");
-                return t;
-            }
-            catch
-            {
-                t.Dispose();
-                throw;
-            }
-        }
-
         [Fact]
         public void DriverInstallsTheAnnouncedVersionAndStartsItsWorker()
         {
@@ -158,10 +136,18 @@ namespace garmetra.Tests
         [Fact]
         public void SavedTokenSignsInWithoutAsking()
         {
-            using (var t = ReadyWorker("premium"))
+            using (var t = Terminal.ReadyWorker("premium"))
             {
+                var token = (string)Settings(t)["Token"];
                 t.Keys("C-c");
-                t.WaitExit();
+                Assert.Equal(2, t.WaitExit());
+                using (var again = new Terminal(t.Folder))
+                {
+                    // A prompt for the password would wait here for ever.
+                    again.Start("worker " + StandIn.AnnouncedVersion());
+                    again.WaitFor("Ready to simulate");
+                    Assert.NotEqual(token, (string)Settings(again)["Token"]);
+                }
             }
         }
 
@@ -187,7 +173,7 @@ namespace garmetra.Tests
         [Fact]
         public void SecondClientOfAFreeAccountCannotConnect()
         {
-            using (var first = ReadyWorker("free2"))
+            using (var first = Terminal.ReadyWorker("free2"))
             using (var second = new Terminal())
             {
                 second.Start();
@@ -204,7 +190,7 @@ namespace garmetra.Tests
         [Fact]
         public void LostConnectionEndsTheWorkerWithCodeFour()
         {
-            using (var t = ReadyWorker("premium"))
+            using (var t = Terminal.ReadyWorker("premium"))
             {
                 var settings = Settings(t);
                 var query = $"username={settings["Username"]}&token={settings["Token"]}&clienttoken={settings["ClientId"]}";
@@ -220,7 +206,7 @@ namespace garmetra.Tests
         [Fact]
         public void MenuClosesChangesModeAndExitsDisconnected()
         {
-            using (var t = ReadyWorker("premium"))
+            using (var t = Terminal.ReadyWorker("premium"))
             {
                 var clientId = (string)Settings(t)["ClientId"];
                 Assert.Contains(clientId, StandIn.State()["Clients"]["premium"].ToString());
@@ -242,7 +228,7 @@ namespace garmetra.Tests
         [Fact]
         public void ChangeUserLogsOut()
         {
-            using (var t = ReadyWorker("premium"))
+            using (var t = Terminal.ReadyWorker("premium"))
             {
                 t.Keys("Space", "Down", "Down", "Enter");
                 t.WaitFor("You have been logged out.");

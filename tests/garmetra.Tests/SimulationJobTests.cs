@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -58,30 +59,6 @@ namespace garmetra.Tests
         private const int SUCCESS = 2, ERROR = 3, CANCELLED = 4;
 
         /// <summary>
-        /// A signed-in worker in Normal mode. A worker keeps settings.json in the parent of its
-        /// folder, so the folder gets a parent of its own.
-        /// </summary>
-        private static Terminal Worker(string username)
-        {
-            var parent = Path.Combine(Path.GetTempPath(), "garmetra-job-" + Guid.NewGuid().ToString("N"));
-            var t = new Terminal(Terminal.CopyClient(Path.Combine(parent, "client")));
-            try
-            {
-                t.Start("worker " + StandIn.AnnouncedVersion());
-                t.SignIn(username, username + "pass");
-                t.WaitFor("Choose the performance mode");
-                t.Keys("Enter");
-                t.WaitFor("Ready to simulate");
-                return t;
-            }
-            catch
-            {
-                t.Dispose();
-                throw;
-            }
-        }
-
-        /// <summary>
         /// The stand-in's view of the report, once done says so.
         /// </summary>
         private static JObject WaitReport(string id, Func<JObject, bool> done, int seconds = 60)
@@ -120,7 +97,7 @@ namespace garmetra.Tests
         [Fact]
         public void SubmittedSimulationRunsAndIsReported()
         {
-            using var t = Worker("runner");
+            using var t = Terminal.ReadyWorker("runner");
             var report = Simulate(SetupJson.Run());
             var id = (string)report["Report"]["Id"];
             var screen = t.WaitFor("https://" + Program.WEB_HOST + "/wow/simulator/report/" + id);
@@ -145,7 +122,7 @@ namespace garmetra.Tests
         [Fact]
         public void UnsolvableGearingStrategyFailsTheRunAndTheWorkerGoesOn()
         {
-            using var t = Worker("runner");
+            using var t = Terminal.ReadyWorker("runner");
             var strategy = JObject.Parse("{ Samples: [ [ 1, 2 ], [ 1, 2 ], [ 1, 2 ] ], Values: [ 1, 2, 3 ] }");
             var report = Simulate(SetupJson.Run(null, strategy))["Report"];
             Assert.Equal(ERROR, (int)report["Status"]);
@@ -157,7 +134,7 @@ namespace garmetra.Tests
         [Fact]
         public void SimulationOfAnOlderVersionIsCancelledWithoutRunning()
         {
-            using var t = Worker("runner");
+            using var t = Terminal.ReadyWorker("runner");
             // Version 0 is older than any: whatever version is announced, the run is not for it.
             var report = Simulate(SetupJson.Run(), 0);
             Assert.Equal(CANCELLED, (int)report["Report"]["Status"]);
@@ -174,7 +151,7 @@ namespace garmetra.Tests
         public void BatchChunksAreScoredAndAFailingChunkFailsTheReportAndEndsTheWorker()
         {
             ProviderRuleTests.DrainChunkQueue("batcher");
-            using var t = Worker("batcher");
+            using var t = Terminal.ReadyWorker("batcher");
             var batch = new { Username = "batcher", ChunkSize = 2, Setup = SetupJson.Run(SetupJson.Variants("160005", "160008", "160007", "160004")) };
             var rows = WaitReport((string)StandIn.Submit("batch", batch)["Id"], x => x["ChunkRows"].Count() == 2)["ChunkRows"];
             Assert.Contains("setups of chunk", t.Drawn);
@@ -193,7 +170,12 @@ namespace garmetra.Tests
                 Assert.Equal("Item 999999 is not in the payload.", (string)report["ErrorMessage"]);
                 // The failure leaves ListenAsync, so the worker ends as on any unexpected error.
                 Assert.Equal(3, t.WaitExit());
-                Assert.Contains("Item 999999 is not in the payload.", File.ReadAllText(Path.Combine(t.Folder, "logs", "errors.json")));
+                var logged = File.ReadAllText(Path.Combine(t.Folder, "logs", "errors.json"));
+                Assert.Contains("Item 999999 is not in the payload.", logged);
+                // The same entry was posted to the server.
+                var id = Regex.Match(logged, "\"Id\":\\s*\"(\\w+)\"").Groups[1].Value;
+                Assert.NotEmpty(id);
+                Assert.Contains(id, StandIn.State()["Errors"].ToString());
             }
             finally
             {
@@ -206,7 +188,7 @@ namespace garmetra.Tests
         public void GlobalNetworkRunsAChunkWhenIdleAndReportsItsWork()
         {
             var before = GlobalNetworkWork();
-            using var t = Worker("glonet");
+            using var t = Terminal.ReadyWorker("glonet");
             t.Keys("Space");
             t.WaitFor("Choose a menu option:");
             t.Keys("Down", "Down", "Down", "Enter");

@@ -137,7 +137,30 @@ namespace garmetra.Tests
         }
 
         /// <summary>
-        /// Signs in on the login prompt and picks the first-run performance mode (Normal).
+        /// A worker in a new folder, signed in as username (password: username + "pass"), in the
+        /// Normal performance mode and connected.
+        /// </summary>
+        public static Terminal ReadyWorker(string username)
+        {
+            var t = new Terminal();
+            try
+            {
+                t.Start("worker " + StandIn.AnnouncedVersion());
+                t.SignIn(username, username + "pass");
+                t.WaitFor("Choose the performance mode");
+                t.Keys("Enter");
+                t.WaitFor("Ready to simulate, go to https://www.simreports.example/wow/simulator");
+                return t;
+            }
+            catch
+            {
+                t.Dispose();
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Signs in on the login prompt.
         /// </summary>
         public void SignIn(string username, string password)
         {
