@@ -17,15 +17,24 @@ namespace garmetra.Tests
             return (JObject)JObject.Parse(t.SettingsJson)["ClientUserSettings"];
         }
 
+        /// <summary>
+        /// The folder above the terminal's, holding the client's build too: a driver runs in the
+        /// folder that its workers keep their settings in.
+        /// </summary>
+        private static string DriverFolder(Terminal t)
+        {
+            var driver = Path.GetDirectoryName(t.Folder);
+            TeamRobot.TrUtil.CopyDirectory(t.Folder, driver);
+            return driver;
+        }
+
         [Fact]
         public void DriverInstallsTheAnnouncedVersionAndStartsItsWorker()
         {
             var version = StandIn.AnnouncedVersion();
             using (var t = new Terminal())
             {
-                // The driver runs in the folder that its workers keep their settings in.
-                var driver = Path.GetDirectoryName(t.Folder);
-                TeamRobot.TrUtil.CopyDirectory(t.Folder, driver);
+                var driver = DriverFolder(t);
                 Directory.CreateDirectory(Path.Combine(driver, "version0"));
                 t.Start("", driver);
                 t.WaitFor("DraneNix client checking for latest version...");
@@ -42,8 +51,7 @@ namespace garmetra.Tests
             var version = StandIn.AnnouncedVersion();
             using (var t = new Terminal())
             {
-                var driver = Path.GetDirectoryName(t.Folder);
-                TeamRobot.TrUtil.CopyDirectory(t.Folder, driver);
+                var driver = DriverFolder(t);
                 t.Start("debug", driver);
                 t.WaitFor($"Gear Simulator client version {version} loaded.");
                 Assert.True(File.Exists(Path.Combine(driver, "version" + version, "garmetra.dll")));
@@ -58,8 +66,7 @@ namespace garmetra.Tests
             {
                 using (var t = new Terminal())
                 {
-                    var driver = Path.GetDirectoryName(t.Folder);
-                    TeamRobot.TrUtil.CopyDirectory(t.Folder, driver);
+                    var driver = DriverFolder(t);
                     t.Start("", driver);
                     t.SignIn("premium", "premiumpass");
                     t.WaitFor("Choose the performance mode");
