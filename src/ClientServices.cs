@@ -501,6 +501,7 @@ namespace garmetra
                         //Not a retryable error. Or threw too many times.
                         return response;
                     }
+                    response.Dispose();
 
                 }
                 catch (Exception ex) when (ex.IsNetwork())
@@ -518,8 +519,8 @@ namespace garmetra
                     }
                 }
 
-                // A cancelled loop returns null and drops the failed response from this attempt
-                // without disposing it.
+                // A cancelled loop returns null. The failed response from this attempt was
+                // already disposed.
                 if (canceller.IsCancellationRequested)
                 {
                     return null;

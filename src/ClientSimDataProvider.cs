@@ -315,8 +315,10 @@ namespace garmetra
             }
             message.Content.Headers.Add("Content-Type", "application/json");
             message.Content.Headers.Add("Content-Encoding", "gzip");
-            var response = await _services.HttpSimClient.Client.SendAsync(message);
-            response.EnsureSuccessStatusCode();
+            using (var response = await _services.HttpSimClient.Client.SendAsync(message))
+            {
+                response.EnsureSuccessStatusCode();
+            }
         }
 
         public async Task UpdateReportCsvAsync(string id, Stream stream)

@@ -87,9 +87,11 @@ namespace garmetra
                     Arguments = string.Format("worker {0}", _services.WowOptions.SimVersion)
                 };
             }
-            var process = Process.Start(info);
-            process.WaitForExit();
-            return process.ExitCode;
+            using (var process = Process.Start(info))
+            {
+                process.WaitForExit();
+                return process.ExitCode;
+            }
         }
 
         private async Task UpdateAsync()

@@ -22,7 +22,8 @@ namespace garmetra
         readonly string _csvFolder;
         readonly int _driverVersion;
         /// <summary>
-        /// Guards only _inMenu. The drawing itself is not under this lock.
+        /// Guards _inMenu and the status drawing, so the menu does not open while the status is
+        /// being drawn.
         /// </summary>
         readonly Object _printLock = new Object();
         int _runModeCursorOffset;
@@ -116,18 +117,18 @@ namespace garmetra
                     var keepAliveTask = _services.KeepAliveAsync(_appBasePath, _tokenSource);
                     WriteStatus();
                     WaitForMenu();
-                    string chunkTableName = null, chunkReportName = null;
+                    string chunkQueueName = null, chunkTableName = null;
                     // Both names are read under QueueLock and set only when the queue and its info
                     // both exist. Otherwise Run receives nulls.
                     lock (_services.QueueLock)
                     {
                         if (_services.DbChunkQueue != null && _services.ChunkQueueInfo != null)
                         {
-                            chunkTableName = _services.ChunkQueueInfo.Name;
-                            chunkReportName = _services.ChunkTableInfo.Name;
+                            chunkQueueName = _services.ChunkQueueInfo.Name;
+                            chunkTableName = _services.ChunkTableInfo.Name;
                         }
                     }
-                    _services.Worker.Run(HandleRunFinished, SimpleStatus, HandleStatus, chunkTableName, chunkReportName, _csvFolder, _tokenSource.Token);
+                    _services.Worker.Run(HandleRunFinished, SimpleStatus, HandleStatus, chunkQueueName, chunkTableName, _csvFolder, _tokenSource.Token);
                     // Cancelling also stops the menu loop, because ChooseMenuOption does not
                     // restart the key reader after a cancel.
                     _tokenSource.Cancel();
@@ -250,30 +251,30 @@ namespace garmetra
                 {
                     return;
                 }
-            }
-            if (_tokenSource.IsCancellationRequested)
-            {
-                return;
-            }
-            Program.ClearTemporary();
-            Console.SetCursorPosition(0, Program.CursorOffset);
-            // 4 rows, plus 5 when a report is shown (9 in total), so the next ClearTemporary
-            // removes exactly what was drawn.
-            Program.TemporaryHeight = 4;
-            ConsoleUtil.WriteColoredLine("Press any key to open the main menu at any time.", ConsoleColor.White);
-            Console.WriteLine();
-            Console.WriteLine(_status ?? "initializing...");
-            Console.WriteLine();
-            if (_lastReport != null)
-            {
-                Program.TemporaryHeight += 5;
-                Console.WriteLine("last completed run:");
-                Console.Write("  status:   ");
-                ConsoleUtil.WriteColored(_lastReport.Status.ToString(), _lastReport.Status == SimRunStatuses.Success ? ConsoleColor.Green : (_lastReport.Status == SimRunStatuses.Error ? ConsoleColor.Red : ConsoleColor.Yellow));
+                if (_tokenSource.IsCancellationRequested)
+                {
+                    return;
+                }
+                Program.ClearTemporary();
+                Console.SetCursorPosition(0, Program.CursorOffset);
+                // 4 rows, plus 5 when a report is shown (9 in total), so the next ClearTemporary
+                // removes exactly what was drawn.
+                Program.TemporaryHeight = 4;
+                ConsoleUtil.WriteColoredLine("Press any key to open the main menu at any time.", ConsoleColor.White);
                 Console.WriteLine();
-                Console.WriteLine("  url:      https://" + _services.WowOptions.SimWebHost + "/wow/simulator/report/" + _lastReport.Id);
-                Console.WriteLine("  run time: " + ((double)_lastRunTime / 1000.0).ToString("F3") + " sec");
+                Console.WriteLine(_status ?? "initializing...");
                 Console.WriteLine();
+                if (_lastReport != null)
+                {
+                    Program.TemporaryHeight += 5;
+                    Console.WriteLine("last completed run:");
+                    Console.Write("  status:   ");
+                    ConsoleUtil.WriteColored(_lastReport.Status.ToString(), _lastReport.Status == SimRunStatuses.Success ? ConsoleColor.Green : (_lastReport.Status == SimRunStatuses.Error ? ConsoleColor.Red : ConsoleColor.Yellow));
+                    Console.WriteLine();
+                    Console.WriteLine("  url:      https://" + _services.WowOptions.SimWebHost + "/wow/simulator/report/" + _lastReport.Id);
+                    Console.WriteLine("  run time: " + ((double)_lastRunTime / 1000.0).ToString("F3") + " sec");
+                    Console.WriteLine();
+                }
             }
         }
 
@@ -598,10 +599,10 @@ namespace garmetra
                     pairs.Add(Tuple.Create(start, end));
                 }
             }
-            // Sorting by start and then merging from the end joins overlapping or touching ranges.
-            // For example, 0000-0700 and 0600-0900 become 0-9.
+            // Sorting by start and then merging each range into the one before it joins
+            // overlapping or touching ranges. For example, 0000-0700 and 0600-0900 become 0-9.
             pairs.Sort((a, b) => a.Item1.CompareTo(b.Item1));
-            for (var i = pairs.Count - 1; i >= 1; i--)
+            for (var i = 1; i < pairs.Count; i++)
             {
                 var item = pairs[i];
                 var previous = pairs[i - 1];
@@ -609,6 +610,7 @@ namespace garmetra
                 {
                     pairs[i - 1] = Tuple.Create(previous.Item1, Math.Max(previous.Item2, item.Item2));
                     pairs.RemoveAt(i);
+                    i--;
                 }
             }
             var result = new List<double>();
