@@ -15,7 +15,7 @@ namespace garmetra
 {
     public class ClientSimulationSource : ISimulationSource
     {
-        private readonly ClientServices _client;
+        private readonly ClientServices _services;
         private readonly IWowSimQueueDatabase _db;
         private readonly IWowSimChunkQueueDatabase _chunkDb;
         private readonly IWowSimChunkTableDatabase _chunkTableDb;
@@ -25,12 +25,12 @@ namespace garmetra
 
         public ClientSimulationSource(ClientServices services)
         {
-            _client = services;
-            _db = _client.DbQueue;
-            _chunkDb = _client.DbChunkQueue;
-            _chunkTableDb = _client.DbChunkTable;
-            _gnChunkDb = _client.DbGnChunkQueue;
-            _gnLockTableDb = _client.DbGnLockTable;
+            _services = services;
+            _db = _services.DbQueue;
+            _chunkDb = _services.DbChunkQueue;
+            _chunkTableDb = _services.DbChunkTable;
+            _gnChunkDb = _services.DbGnChunkQueue;
+            _gnLockTableDb = _services.DbGnLockTable;
         }
         public Task AddAsync(SimReport report)
         {
@@ -72,18 +72,18 @@ namespace garmetra
                     string queueName;
                     string chunkQueueName;
                     string chunkTableName;
-                    lock (_client.QueueLock) // This is why QueueLock is here lol, easier than doing a read-write lock
+                    lock (_services.QueueLock) // This is why QueueLock is here lol, easier than doing a read-write lock
                     {
-                        queueName = _client.QueueInfo.Name;
-                        chunkQueueName = _client.ChunkQueueInfo?.Name;
-                        chunkTableName = _client.ChunkTableInfo?.Name;
+                        queueName = _services.QueueInfo.Name;
+                        chunkQueueName = _services.ChunkQueueInfo?.Name;
+                        chunkTableName = _services.ChunkTableInfo?.Name;
                     }
-                    var siteTimeout = TimeSpan.FromSeconds(_client.WowOptions.SimulationMaxTimeSec + 30);
-                    var msg = await TrQueueMessage.GetQueueMessageOnceAsync(queueName, chunkTableName, _db, _chunkTableDb, _client.UserOptions.ClientId, 4000, siteTimeout);
+                    var siteTimeout = TimeSpan.FromSeconds(_services.WowOptions.SimulationMaxTimeSec + 30);
+                    var msg = await TrQueueMessage.GetQueueMessageOnceAsync(queueName, chunkTableName, _db, _chunkTableDb, _services.UserOptions.ClientId, 4000, siteTimeout);
                     if (msg == null)
                     {
                         var chunkRan = false;
-                        if (!string.IsNullOrEmpty(chunkQueueName) && _client.DbChunkQueue != null)
+                        if (!string.IsNullOrEmpty(chunkQueueName) && _services.DbChunkQueue != null)
                         {
                             chunkRan = await CheckForChunkAsync(chunkQueueName, chunkTableName, chunkAction, status, canceller, gloNetTokenSource, gloNetTask);
                             if (chunkRan)
@@ -119,9 +119,9 @@ namespace garmetra
                                 if (gloNetTask == null)
                                 {
                                     bool doit;
-                                    lock (_client.QueueLock) // Why is there no ReadLock-WriteLock solution already in .NET :(
+                                    lock (_services.QueueLock) // Why is there no ReadLock-WriteLock solution already in .NET :(
                                     {
-                                        doit = _client.UserOptions.GlobalNetworkRunMode != RunModes.None && IsInGloNetActiveHours(_client.UserOptions.GlobalNetworkSchedule);
+                                        doit = _services.UserOptions.GlobalNetworkRunMode != RunModes.None && IsInGloNetActiveHours(_services.UserOptions.GlobalNetworkSchedule);
                                     }
                                     if (doit)
                                     {
@@ -139,7 +139,7 @@ namespace garmetra
 
                             if (gloNetTask == null || gloNetTask.IsCompleted)
                             {
-                                status("Ready to simulate, go to https://" + _client.WowOptions.SimWebHost + "/wow/simulator to submit a simulation...");
+                                status("Ready to simulate, go to https://" + _services.WowOptions.SimWebHost + "/wow/simulator to submit a simulation...");
                             }
 
                             await Task.Delay(delayMs, canceller);
@@ -231,7 +231,7 @@ namespace garmetra
         private async Task<bool> CheckForChunkAsync(string chunkQueueName, string chunkTableName, Func<SimBatchQueueMessage, CancellationToken, Task> chunkAction, Action<string> status, CancellationToken canceller, CancellationTokenSource gloNetTokenSource, Task gloNetTask)
         {
             var siteTimeout = TimeSpan.FromMilliseconds(SimulationProcessor.MAX_CHUNK_TIME_MS + 120 * 1000);
-            var msg = await TrQueueMessage.GetQueueMessageOnceAsync(chunkQueueName, chunkTableName, _chunkDb, _chunkTableDb, _client.UserOptions.ClientId, 4000, siteTimeout);
+            var msg = await TrQueueMessage.GetQueueMessageOnceAsync(chunkQueueName, chunkTableName, _chunkDb, _chunkTableDb, _services.UserOptions.ClientId, 4000, siteTimeout);
             SimBatchQueueMessage chunk = null;
             try
             {
@@ -325,9 +325,9 @@ namespace garmetra
                     break;
                 }
                 bool dontstop;
-                lock (_client.QueueLock) // Why is there no ReadLock-WriteLock solution already in .NET :(
+                lock (_services.QueueLock) // Why is there no ReadLock-WriteLock solution already in .NET :(
                 {
-                    dontstop = _client.UserOptions.GlobalNetworkRunMode != RunModes.None && IsInGloNetActiveHours(_client.UserOptions.GlobalNetworkSchedule);
+                    dontstop = _services.UserOptions.GlobalNetworkRunMode != RunModes.None && IsInGloNetActiveHours(_services.UserOptions.GlobalNetworkSchedule);
                 }
                 if (!dontstop)
                 {
@@ -340,7 +340,7 @@ namespace garmetra
                 }
                 if (!chunkRan)
                 {
-                    status("Ready to simulate, go to https://" + _client.WowOptions.SimWebHost + "/wow/simulator to submit a simulation...");
+                    status("Ready to simulate, go to https://" + _services.WowOptions.SimWebHost + "/wow/simulator to submit a simulation...");
                     try
                     {
                         await Task.Delay(delayMs, canceller);
@@ -359,7 +359,7 @@ namespace garmetra
             try
             {
                 var siteTimeout = TimeSpan.FromMilliseconds(SimulationProcessor.MAX_CHUNK_TIME_MS + 120 * 1000);
-                var msg = await TrQueueMessage.GetQueueMessageOnceAsync("wowsim-gn-chunk", "WowGnLock", _gnChunkDb, _gnLockTableDb, _client.UserOptions.ClientId, 4000, siteTimeout);
+                var msg = await TrQueueMessage.GetQueueMessageOnceAsync("wowsim-gn-chunk", "WowGnLock", _gnChunkDb, _gnLockTableDb, _services.UserOptions.ClientId, 4000, siteTimeout);
                 SimBatchQueueMessage chunk = null;
                 try
                 {
@@ -424,7 +424,7 @@ namespace garmetra
                 }
                 if (!ex.IsCancellation())
                 {
-                    await _client.Logger.LogExceptionAsync(ex);
+                    await _services.Logger.LogExceptionAsync(ex);
                 }
                 return ret;
             }
@@ -432,19 +432,19 @@ namespace garmetra
 
         private async Task<bool> CheckVersionAsync(int simVersion, string reportId)
         {
-            if (simVersion != _client.WowOptions.SimVersion)
+            if (simVersion != _services.WowOptions.SimVersion)
             {
                 int ver = await GetSimulatorVersionAsync();
-                if (_client.WowOptions.SimVersion == ver || ver != simVersion)
+                if (_services.WowOptions.SimVersion == ver || ver != simVersion)
                 {
                     try
                     {
-                        var oldReport = await _client.Provider.GetReportAsync(reportId);
+                        var oldReport = await _services.Provider.GetReportAsync(reportId);
                         oldReport.SetErrorState(SimRunErrorTypes.CancelledFromUpdate, null, "The simulator was updated before this simulation was able to run. Please try starting a new run.");
-                        await _client.Provider.UpdateReportAsync(oldReport);
+                        await _services.Provider.UpdateReportAsync(oldReport);
                         try
                         {
-                            await _client.Notifier.BroadcastCompleteAsync(oldReport.Id);
+                            await _services.Notifier.BroadcastCompleteAsync(oldReport.Id);
                         }
                         catch { }
                     }
@@ -459,7 +459,7 @@ namespace garmetra
 
         private async Task<int> GetSimulatorVersionAsync()
         {
-            return int.Parse(await _client.HttpGarmetra.Client.GetStringAsync("api/wow/sim/version2"));
+            return int.Parse(await _services.HttpGarmetra.Client.GetStringAsync("api/wow/sim/version2"));
         }
     }
 }
