@@ -51,7 +51,7 @@ namespace garmetra
             int delayMin = 4000;
             int delayMax = 16000;
             int delayMs = delayMin;
-            int idleMs = 180 * 1000;
+            int idleMs = Program.GLONET_IDLE_MS;
             if (Debugger.IsAttached)
             {
                 idleMs = 10 * 1000;
