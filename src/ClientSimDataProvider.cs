@@ -21,7 +21,7 @@ namespace garmetra
     public class ClientSimDataProvider : ISimDataProvider, IRawDataRepository
     {
         private readonly ClientServices _services;
-        private readonly MD5             _m;
+        private readonly MD5             _md5;
         private          double[][]      _rawScaleData;
 
         private readonly LruCache<MechanicsCollection> _mechanicsCache   = new LruCache<MechanicsCollection>(50);
@@ -35,7 +35,7 @@ namespace garmetra
         public ClientSimDataProvider(ClientServices services)
         {
             _services = services;
-            _m        = MD5.Create();
+            _md5      = MD5.Create();
         }
 
         /// <summary>
@@ -348,7 +348,7 @@ namespace garmetra
                 // straight to the database queue and table.
                 var message = new HttpRequestMessage(HttpMethod.Post, "api/wow/client/report/chunk/" + _services.UserOptions.ClientId + "?" + UserQuery());
                 var json    = new WowSettings().GameText(_services.UserOptions.ClientId, 
-                    JsonUtility.SerializeObject(result), _m);
+                    JsonUtility.SerializeObject(result), _md5);
                 using (var memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
                 {
                     using (var compressionStream = new MemoryStream())
@@ -382,7 +382,7 @@ namespace garmetra
                 // report is returned on this path.
                 var message = new HttpRequestMessage(HttpMethod.Delete, "api/wow/client/report/chunk/" + _services.UserOptions.ClientId + "?" + UserQuery());
                 var json    = new WowSettings().GameText(_services.UserOptions.ClientId, 
-                    JsonUtility.SerializeObject(result), _m);
+                    JsonUtility.SerializeObject(result), _md5);
                 using (var memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
                 {
                     using (var compressionStream = new MemoryStream())
