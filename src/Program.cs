@@ -256,9 +256,9 @@ namespace garmetra
                     Console.WriteLine();
                 }
             }
-            // A worker that ends on this exact message gets exit code 4, the same as a network
-            // failure. The text must match the place that sets ExitError exactly.
-            if (ExitCode == 0 & worker && ExitError == "There was an error connecting to the server, or you may need to log out and back in.")
+            // A worker that ends on the keep-alive's ping error gets exit code 4, the same as a
+            // network failure.
+            if (ExitCode == 0 && worker && ExitError == ClientServices.PING_ERROR_MESSAGE)
             {
                 ExitCode = 4;
             }
@@ -311,7 +311,7 @@ namespace garmetra
         /// </summary>
         public static void Configure(HttpClient client)
         {
-            client.BaseAddress = new Uri("https://sim-client.example/");
+            client.BaseAddress = new Uri($"https://{Program.CLIENT_ENDPOINT_HOST}/");
             client.DefaultRequestHeaders.Add("Accept-Encoding", "gzip");
         }
     }
