@@ -357,7 +357,7 @@ namespace garmetra
                     double gloNetSecRecorded = 0;
                     double gloNetIterationsRecorded = 0;
                     bool refresh = false;
-                    var request = new ConnectRequest();
+                    ConnectRequest request;
                     lock (QueueLock)
                     {
                         // Once DisconnectAsync has succeeded, the loop stops without pinging

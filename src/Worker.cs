@@ -272,7 +272,7 @@ namespace garmetra
                     ConsoleUtil.WriteColored(_lastReport.Status.ToString(), _lastReport.Status == SimRunStatuses.Success ? ConsoleColor.Green : (_lastReport.Status == SimRunStatuses.Error ? ConsoleColor.Red : ConsoleColor.Yellow));
                     Console.WriteLine();
                     Console.WriteLine("  url:      https://" + _services.WowOptions.SimWebHost + "/wow/simulator/report/" + _lastReport.Id);
-                    Console.WriteLine("  run time: " + ((double)_lastRunTime / 1000.0).ToString("F3") + " sec");
+                    Console.WriteLine("  run time: " + (_lastRunTime / 1000.0).ToString("F3") + " sec");
                     Console.WriteLine();
                 }
             }
